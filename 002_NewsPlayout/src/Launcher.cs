@@ -1,0 +1,161 @@
+/*
+ * The program's start and its services to the windows: where the install folder and its data
+ * live, the desktop settings (one plain key=value file under data), the address of the web app,
+ * HTTP reads, the error log and the default browser.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace NewsPlayout
+{
+    static class Launcher
+    {
+        static readonly object settingsLock = new object();
+
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+
+        /// <summary>The install folder: the folder of NewsPlayout.exe.</summary>
+        public static string Root { get; internal set; } = Path.GetDirectoryName(typeof(Launcher).Assembly.Location);
+        public static string DataDir { get { return Path.Combine(Root, "data"); } }
+        public static string BackupDir { get { return Path.Combine(DataDir, "backups"); } }
+        static string SettingsFile { get { return Path.Combine(DataDir, "settings.ini"); } }
+
+        // ---------- desktop settings ----------
+
+        static Dictionary<string, string> ReadSettings()
+        {
+            var all = new Dictionary<string, string>();
+            if (File.Exists(SettingsFile))
+                foreach (string line in File.ReadAllLines(SettingsFile))
+                {
+                    int eq = line.IndexOf('=');
+                    if (eq > 0) all[line.Substring(0, eq)] = line.Substring(eq + 1);
+                }
+            return all;
+        }
+
+        public static string GetSetting(string key, string def)
+        {
+            lock (settingsLock)
+            {
+                string v;
+                return ReadSettings().TryGetValue(key, out v) ? v : def;
+            }
+        }
+
+        public static void SetSetting(string key, string value)
+        {
+            lock (settingsLock)
+            {
+                var all = ReadSettings();
+                all[key] = value;
+                Directory.CreateDirectory(DataDir);
+                var lines = new List<string>();
+                foreach (var kv in all) lines.Add(kv.Key + "=" + kv.Value);
+                File.WriteAllLines(SettingsFile, lines);
+            }
+        }
+
+        /// <summary>The provider's central server, or "" to run the web app on this PC.</summary>
+        public static string CentralUrl { get { return GetSetting("central_url", ""); } }
+        public static string AppBase { get { return CentralUrl != "" ? CentralUrl.TrimEnd('/') + "/" : "http://127.0.0.1:8899/"; } }
+        public static bool LanEnabled { get { return GetSetting("lan", "0") == "1"; } }
+
+        // ---------- helpers for the windows ----------
+
+        /// <summary>The body of a GET; throws on a failed connection, a time-out or an HTTP error.</summary>
+        public static string HttpGet(string url, int timeoutMs)
+        {
+            var req = (HttpWebRequest)WebRequest.Create(url);
+            req.Timeout = timeoutMs;
+            req.ReadWriteTimeout = timeoutMs;
+            using (var resp = req.GetResponse())
+            using (var r = new StreamReader(resp.GetResponseStream())) return r.ReadToEnd();
+        }
+
+        public static void Log(Exception ex)
+        {
+            try
+            {
+                string dir = Path.Combine(DataDir, "logs");
+                Directory.CreateDirectory(dir);
+                File.AppendAllText(Path.Combine(dir, "desktop-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log"),
+                    DateTime.Now.ToString("HH:mm:ss") + "  " + ex + Environment.NewLine);
+            }
+            catch { }
+        }
+
+        /// <summary>Windows' own ID of this installation, else the computer's name.</summary>
+        public static string MachineId
+        {
+            get
+            {
+                using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
+                {
+                    string guid = k == null ? null : k.GetValue("MachineGuid") as string;
+                    return (guid ?? Environment.MachineName).ToUpperInvariant();
+                }
+            }
+        }
+
+        public static void OpenBrowser(string route)
+        {
+            try { Process.Start(AppBase + route); } catch (Exception ex) { Log(ex); }
+        }
+
+        /// <summary>The control room in the default browser, for a PC without the WebView2 runtime.</summary>
+        public static void OpenAppWindow(int port)
+        {
+            try { Process.Start("http://127.0.0.1:" + port + "/"); } catch (Exception ex) { Log(ex); }
+        }
+
+        // ---------- Windows integration ----------
+
+        const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+        /// <summary>The current user's Windows Run entry for NewsPlayout.exe.</summary>
+        public static bool AutoStart
+        {
+            get
+            {
+                using (var k = Registry.CurrentUser.OpenSubKey(RunKey))
+                    return k != null && k.GetValue("NewsPlayout") != null;
+            }
+            set
+            {
+                using (var k = Registry.CurrentUser.CreateSubKey(RunKey))
+                {
+                    if (value) k.SetValue("NewsPlayout", "\"" + Path.Combine(Root, "NewsPlayout.exe") + "\"");
+                    else k.DeleteValue("NewsPlayout", false);
+                }
+            }
+        }
+
+        public static void KeepAwake(bool on) { throw new NotImplementedException(); }
+
+        // ---------- servers ----------
+
+        public static void RestartWeb() { throw new NotImplementedException(); }
+
+        public static string[] LanAddresses() { throw new NotImplementedException(); }
+
+        // ---------- backups ----------
+
+        public static void Backup(string file) { throw new NotImplementedException(); }
+
+        public static void Restore(string file) { throw new NotImplementedException(); }
+
+        public static void CopyToCloud(string file) { throw new NotImplementedException(); }
+    }
+}

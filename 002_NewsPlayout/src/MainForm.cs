@@ -1,0 +1,88 @@
+/*
+ * The program's own form: a small window that shows the start, then stays hidden while the
+ * program lives in the tray. It opens the control room (AppWindow) and opens it again from the
+ * tray; closing the control room keeps the program running until Exit.
+ */
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace NewsPlayout
+{
+    class MainForm : Form
+    {
+        public static MainForm Instance { get; private set; }
+
+        readonly NotifyIcon tray;
+        readonly Label state;
+        AppWindow main;
+
+        public MainForm()
+        {
+            Instance = this;
+            Text = "BrariVio - News Playout";
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            StartPosition = FormStartPosition.CenterScreen;
+            MaximizeBox = false;
+            ClientSize = new Size(420, 120);
+            BackColor = Color.FromArgb(30, 32, 35);
+            ForeColor = Color.White;
+            Font = new Font("Segoe UI", 10F);
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+            state = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Text = "Starting BrariVio News Playout..." };
+            Controls.Add(state);
+
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("Open Control Room", null, (s, e) => OpenControlRoom());
+            menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add("Exit", null, (s, e) => ExitNow());
+            tray = new NotifyIcon { Text = "BrariVio - News Playout", Icon = Icon ?? SystemIcons.Application, ContextMenuStrip = menu, Visible = true };
+            tray.DoubleClick += (s, e) => OpenControlRoom();
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            Hide();
+            OpenControlRoom();
+        }
+
+        /// <summary>Closing this form ends nothing: the program stays in the tray.</summary>
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); return; }
+            base.OnFormClosing(e);
+        }
+
+        /// <summary>Brings the control room to the front, or opens it again after it was closed.</summary>
+        void OpenControlRoom()
+        {
+            if (!AppWindow.Available) { Launcher.OpenAppWindow(8899); return; }
+            if (main == null || main.IsDisposed)
+            {
+                main = new AppWindow(Launcher.AppBase + "dashboard", true);
+                main.Show();
+            }
+            else
+            {
+                if (main.WindowState == FormWindowState.Minimized) main.WindowState = FormWindowState.Maximized;
+                main.Activate();
+            }
+        }
+
+        /// <summary>Asks the web app for the newest version and tells whether this one (1.9.0) is current.</summary>
+        public void CheckForUpdates(IWin32Window owner)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>Stops a running recording and ends the process.</summary>
+        public void ExitNow()
+        {
+            if (Recorder.Running) Recorder.Stop();
+            tray.Visible = false;
+            tray.Dispose();
+            Environment.Exit(0);
+        }
+    }
+}

@@ -1,0 +1,3 @@
+<?php
+// Stand-in: the web app's per-install encryption key (the real app is not part of this repository).
+return 'placeholder-key';
