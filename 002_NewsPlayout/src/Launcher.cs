@@ -146,7 +146,97 @@ namespace NewsPlayout
 
         // ---------- servers ----------
 
-        public static void RestartWeb() { throw new NotImplementedException(); }
+        const int DbPort = 3399, WebPort = 8899;
+        static Process db, web;
+
+        static string Tool(string dir, string exe) { return Path.Combine(Root, dir, "bin", exe); }
+
+        static Process Spawn(string exe, string args, string password)
+        {
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+            if (password != null) psi.EnvironmentVariables["MYSQL_PWD"] = password;
+            return Process.Start(psi);
+        }
+
+        /// <summary>Runs a bundled tool to its end; throws when it fails.</summary>
+        static void RunTool(string exe, string args, string password)
+        {
+            using (var p = Spawn(exe, args, password))
+            {
+                if (!p.WaitForExit(120000)) { p.Kill(); throw new Exception(Path.GetFileName(exe) + " did not finish."); }
+                if (p.ExitCode != 0) throw new Exception(Path.GetFileName(exe) + " failed (exit code " + p.ExitCode + ").");
+            }
+        }
+
+        /// <summary>Waits until something listens on the port of this PC; throws after the time-out.</summary>
+        static void WaitForPort(int port, Process p, int timeoutMs)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (true)
+            {
+                try { using (var c = new System.Net.Sockets.TcpClient("127.0.0.1", port)) return; }
+                catch (System.Net.Sockets.SocketException) { }
+                if (p.HasExited || DateTime.Now > until) throw new Exception("The server on port " + port + " did not start.");
+                System.Threading.Thread.Sleep(250);
+            }
+        }
+
+        static string DbPassword { get { return File.ReadAllText(Path.Combine(DataDir, "db.secret")).Trim(); } }
+
+        /// <summary>
+        /// Starts MariaDB on 127.0.0.1:3399 and the web server on 8899, each waited for. The first run
+        /// makes data\db.secret (a random root password), the database's data folder and the app's database.
+        /// </summary>
+        public static void StartServers()
+        {
+            string dbData = Path.Combine(DataDir, "mysql");
+            bool first = !Directory.Exists(dbData);
+            if (first)
+            {
+                Directory.CreateDirectory(DataDir);
+                var bytes = new byte[18];
+                using (var rng = new System.Security.Cryptography.RNGCryptoServiceProvider()) rng.GetBytes(bytes);
+                File.WriteAllText(Path.Combine(DataDir, "db.secret"), Convert.ToBase64String(bytes).Replace('+', 'A').Replace('/', 'B'));
+                try { RunTool(Tool("mariadb", "mysql_install_db.exe"), "--datadir=\"" + dbData + "\" --password=" + DbPassword + " --port=" + DbPort, null); }
+                catch { try { Directory.Delete(dbData, true); } catch { } throw; }
+            }
+            db = Spawn(Tool("mariadb", "mysqld.exe"), "--datadir=\"" + dbData + "\" --port=" + DbPort + " --bind-address=127.0.0.1", null);
+            WaitForPort(DbPort, db, 60000);
+            if (first) RunTool(Tool("mariadb", "mysql.exe"), "-h127.0.0.1 -P" + DbPort + " -uroot -e \"CREATE DATABASE IF NOT EXISTS " + Database + "\"", DbPassword);
+            StartWeb();
+        }
+
+        /// <summary>The web app's database.</summary>
+        const string Database = "newsplayout";
+
+        static void StartWeb()
+        {
+            web = Spawn(Tool("apache", "httpd.exe"), "-C \"Listen " + (LanEnabled ? "" : "127.0.0.1:") + WebPort + "\"", null);
+            WaitForPort(WebPort, web, 30000);
+        }
+
+        /// <summary>mysqladmin shutdown, as the installer does it, and the end of the web server's process.</summary>
+        public static void StopServers()
+        {
+            if (web != null) { try { web.Kill(); web.WaitForExit(10000); } catch { } web = null; }
+            if (db != null)
+            {
+                try
+                {
+                    RunTool(Tool("mariadb", "mysqladmin.exe"), "-h127.0.0.1 -P" + DbPort + " -uroot shutdown", DbPassword);
+                    if (!db.WaitForExit(30000)) db.Kill();
+                }
+                catch (Exception ex) { Log(ex); try { db.Kill(); } catch { } }
+                db = null;
+            }
+        }
+
+        /// <summary>Restarts the web server with the current lan setting; throws when it does not come back.</summary>
+        public static void RestartWeb()
+        {
+            if (web != null) { try { web.Kill(); web.WaitForExit(10000); } catch { } }
+            StartWeb();
+        }
 
         public static string[] LanAddresses() { throw new NotImplementedException(); }
 

@@ -43,8 +43,23 @@ namespace NewsPlayout
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            Hide();
-            OpenControlRoom();
+            state.Text = "Starting the database and web servers...";
+            new System.Threading.Thread(() =>
+            {
+                Exception error = null;
+                try { Launcher.StartServers(); }
+                catch (Exception ex) { error = ex; Launcher.Log(ex); }
+                BeginInvoke(new Action(() =>
+                {
+                    if (error != null)
+                    {
+                        MessageBox.Show(this, "The servers could not start:\n" + error.Message, "BrariVio", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        ExitNow();
+                    }
+                    Hide();
+                    OpenControlRoom();
+                }));
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>Closing this form ends nothing: the program stays in the tray.</summary>
@@ -76,10 +91,11 @@ namespace NewsPlayout
             throw new NotImplementedException();
         }
 
-        /// <summary>Stops a running recording and ends the process.</summary>
+        /// <summary>Stops a running recording and the servers, and ends the process.</summary>
         public void ExitNow()
         {
             if (Recorder.Running) Recorder.Stop();
+            Launcher.StopServers();
             tray.Visible = false;
             tray.Dispose();
             Environment.Exit(0);

@@ -83,7 +83,7 @@ static class StubTools
         if (rc != 0) return rc;
         return Run("/usr/sbin/mariadbd", new[] { "--no-defaults", "--bootstrap", "--datadir=" + data }.Concat(AsUser()),
             "FLUSH PRIVILEGES;\nALTER USER 'root'@'localhost' IDENTIFIED BY '" + pw + "';\n" +
-            "CREATE USER 'root'@'127.0.0.1' IDENTIFIED BY '" + pw + "';\nGRANT ALL PRIVILEGES ON *.* TO 'root'@'127.0.0.1' WITH GRANT OPTION;\n");
+            "CREATE USER IF NOT EXISTS 'root'@'127.0.0.1';\nALTER USER 'root'@'127.0.0.1' IDENTIFIED BY '" + pw + "';\nGRANT ALL PRIVILEGES ON *.* TO 'root'@'127.0.0.1' WITH GRANT OPTION;\n");
     }
 
     // ---------- web app ----------
