@@ -5,21 +5,8 @@ using Xunit;
 
 namespace NewsPlayout.Tests
 {
-    /// <summary>Each test runs Launcher in a temporary install folder of its own.</summary>
-    [Collection("Launcher")]
-    public class LauncherTests : IDisposable
+    public class LauncherTests : TempInstall
     {
-        readonly string oldRoot = Launcher.Root;
-        readonly string root = Path.Combine(Path.GetTempPath(), "np-test-" + Guid.NewGuid().ToString("N"));
-
-        public LauncherTests() { Directory.CreateDirectory(root); Launcher.Root = root; }
-
-        public void Dispose()
-        {
-            Launcher.Root = oldRoot;
-            try { Directory.Delete(root, true); } catch { }
-        }
-
         [Fact]
         public void AppBaseFollowsCentralUrlAndSettingsSurviveRestart()
         {

@@ -7,12 +7,8 @@ using Xunit;
 
 namespace NewsPlayout.Tests
 {
-    [Collection("Launcher")]
-    public class ServerTests : IDisposable
+    public class ServerTests : TempInstall
     {
-        readonly string oldRoot = Launcher.Root;
-        readonly string root = Path.Combine(Path.GetTempPath(), "np-test-" + Guid.NewGuid().ToString("N"));
-
         /// <summary>A temporary install folder holding the bundled servers of NewsPlayout's build output.</summary>
         public ServerTests()
         {
@@ -24,14 +20,12 @@ namespace NewsPlayout.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to);
             }
-            Launcher.Root = root;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Launcher.StopServers();
-            Launcher.Root = oldRoot;
-            try { Directory.Delete(root, true); } catch { }
+            base.Dispose();
         }
 
         static bool Answers(int port)

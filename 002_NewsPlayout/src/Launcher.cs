@@ -218,7 +218,7 @@ namespace NewsPlayout
         /// <summary>mysqladmin shutdown, as the installer does it, and the end of the web server's process.</summary>
         public static void StopServers()
         {
-            if (web != null) { try { web.Kill(); web.WaitForExit(10000); } catch { } web = null; }
+            StopWeb();
             if (db != null)
             {
                 try
@@ -234,8 +234,13 @@ namespace NewsPlayout
         /// <summary>Restarts the web server with the current lan setting; throws when it does not come back.</summary>
         public static void RestartWeb()
         {
-            if (web != null) { try { web.Kill(); web.WaitForExit(10000); } catch { } }
+            StopWeb();
             StartWeb();
+        }
+
+        static void StopWeb()
+        {
+            if (web != null) { try { web.Kill(); web.WaitForExit(10000); } catch { } web = null; }
         }
 
         public static string[] LanAddresses() { throw new NotImplementedException(); }
