@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using NewsPlayout;
 using Xunit;
 
@@ -20,6 +21,26 @@ namespace NewsPlayout.Tests
             Assert.Contains("backup_copy_dir=/mnt/a=b", File.ReadAllLines(Path.Combine(root, "data", "settings.ini")));
             Assert.Equal("/mnt/a=b", Launcher.GetSetting("backup_copy_dir", ""));
             Assert.Equal("1", Launcher.GetSetting("keep_awake", "1"));
+        }
+
+        [Fact]
+        public void CopyToCloudKeepsTheNewestSevenZips()
+        {
+            string backup = Path.Combine(root, "new.zip"), cloud = Path.Combine(root, "cloud");
+            File.WriteAllText(backup, "zip");
+            Launcher.CopyToCloud(backup);
+            Directory.CreateDirectory(cloud);
+            for (int i = 1; i <= 7; i++)
+            {
+                string f = Path.Combine(cloud, "day" + i + ".zip");
+                File.WriteAllText(f, "zip");
+                File.SetLastWriteTime(f, DateTime.Now.AddDays(-i));
+            }
+            File.WriteAllText(Path.Combine(cloud, "notes.txt"), "kept");
+            Launcher.SetSetting("backup_copy_dir", cloud);
+            Launcher.CopyToCloud(backup);
+            Assert.Equal(new[] { "day1.zip", "day2.zip", "day3.zip", "day4.zip", "day5.zip", "day6.zip", "new.zip", "notes.txt" },
+                Directory.GetFiles(cloud).Select(Path.GetFileName).OrderBy(n => n).ToArray());
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
 using NewsPlayout;
@@ -49,6 +51,44 @@ namespace NewsPlayout.Tests
             Launcher.StartServers();
             Assert.Equal(secret, File.ReadAllText(Path.Combine(root, "data", "db.secret")));
             Assert.True(Answers(8899));
+        }
+
+        /// <summary>One statement through Debian's MariaDB client on the test's database server; its output.</summary>
+        string Sql(string statement)
+        {
+            var psi = new ProcessStartInfo("mariadb", "-h127.0.0.1 -P3399 -uroot -N -e \"" + statement + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["MYSQL_PWD"] = File.ReadAllText(Path.Combine(root, "data", "db.secret")).Trim();
+            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.Equal(0, p.ExitCode); return o.Trim(); }
+        }
+
+        [Fact]
+        public void RestoreGivesBackTheBackupAndRefusesOtherZips()
+        {
+            Launcher.StartServers();
+            string key = Path.Combine(root, "app", "app_secret.php"), backup = Path.Combine(root, "b.zip"), other = Path.Combine(root, "other.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(key));
+            File.WriteAllText(key, "old key");
+            Launcher.SetSetting("zoom", "125");
+            Sql("CREATE TABLE newsplayout.tickers (t VARCHAR(40)); INSERT INTO newsplayout.tickers VALUES ('old news')");
+            Launcher.Backup(backup);
+            Sql("UPDATE newsplayout.tickers SET t = 'new news'; CREATE TABLE newsplayout.later (n INT)");
+            Launcher.SetSetting("zoom", "150");
+            File.WriteAllText(key, "new key");
+
+            using (var z = ZipFile.Open(other, ZipArchiveMode.Create)) z.CreateEntry("photo.jpg");
+            Assert.ThrowsAny<Exception>(() => Launcher.Restore(other));
+            Assert.Equal("new news", Sql("SELECT t FROM newsplayout.tickers"));
+            Assert.False(Directory.Exists(Launcher.BackupDir));
+
+            Launcher.Restore(backup);
+            Assert.Equal("old news", Sql("SELECT t FROM newsplayout.tickers"));
+            Assert.Equal("tickers", Sql("SHOW TABLES FROM newsplayout"));
+            Assert.Equal("125", Launcher.GetSetting("zoom", ""));
+            Assert.Equal("old key", File.ReadAllText(key));
+            // The safety copy holds the data from before the restore.
+            using (var safety = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(Launcher.BackupDir))))
+            using (var r = new StreamReader(safety.GetEntry("database.sql").Open()))
+                Assert.Contains("new news", r.ReadToEnd());
         }
     }
 }

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -151,18 +152,19 @@ namespace NewsPlayout
 
         static string Tool(string dir, string exe) { return Path.Combine(Root, dir, "bin", exe); }
 
-        static Process Spawn(string exe, string args, string password)
+        static Process Spawn(string exe, string args, string password, bool input = false)
         {
-            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(exe), RedirectStandardInput = input };
             if (password != null) psi.EnvironmentVariables["MYSQL_PWD"] = password;
             return Process.Start(psi);
         }
 
-        /// <summary>Runs a bundled tool to its end; throws when it fails.</summary>
-        static void RunTool(string exe, string args, string password)
+        /// <summary>Runs a bundled tool to its end, fed with input when given; throws when it fails.</summary>
+        static void RunTool(string exe, string args, string password, Stream input = null)
         {
-            using (var p = Spawn(exe, args, password))
+            using (var p = Spawn(exe, args, password, input != null))
             {
+                if (input != null) { input.CopyTo(p.StandardInput.BaseStream); p.StandardInput.Close(); }
                 if (!p.WaitForExit(120000)) { p.Kill(); throw new Exception(Path.GetFileName(exe) + " did not finish."); }
                 if (p.ExitCode != 0) throw new Exception(Path.GetFileName(exe) + " failed (exit code " + p.ExitCode + ").");
             }
@@ -247,10 +249,65 @@ namespace NewsPlayout
 
         // ---------- backups ----------
 
-        public static void Backup(string file) { throw new NotImplementedException(); }
+        const string DumpEntry = "database.sql", SettingsEntry = "settings.ini", KeyEntry = "app_secret.php";
+        static string KeyFile { get { return Path.Combine(Root, "app", "app_secret.php"); } }
 
-        public static void Restore(string file) { throw new NotImplementedException(); }
+        /// <summary>One zip: a dump of the app's database, the desktop settings and the app's key. Throws on a failure.</summary>
+        public static void Backup(string file)
+        {
+            string dump = Path.GetTempFileName();
+            try
+            {
+                RunTool(Tool("mariadb", "mysqldump.exe"), "-h127.0.0.1 -P" + DbPort + " -uroot --single-transaction --add-drop-database --databases " + Database + " --result-file=\"" + dump + "\"", DbPassword);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
+                File.Delete(file);
+                using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
+                {
+                    zip.CreateEntryFromFile(dump, DumpEntry);
+                    lock (settingsLock) if (File.Exists(SettingsFile)) zip.CreateEntryFromFile(SettingsFile, SettingsEntry);
+                    if (File.Exists(KeyFile)) zip.CreateEntryFromFile(KeyFile, KeyEntry);
+                }
+            }
+            finally { File.Delete(dump); }
+        }
 
-        public static void CopyToCloud(string file) { throw new NotImplementedException(); }
+        /// <summary>
+        /// A safety backup of the current data into BackupDir, then the database, settings and key of the
+        /// backup put back. A zip without a database dump throws before anything is replaced.
+        /// </summary>
+        public static void Restore(string file)
+        {
+            using (var zip = ZipFile.OpenRead(file))
+            {
+                var dump = zip.GetEntry(DumpEntry);
+                if (dump == null) throw new Exception(Path.GetFileName(file) + " is not a backup of BrariVio News Playout.");
+                Backup(Path.Combine(BackupDir, "Before-Restore-" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss") + ".zip"));
+                using (var sql = dump.Open()) RunTool(Tool("mariadb", "mysql.exe"), "-h127.0.0.1 -P" + DbPort + " -uroot", DbPassword, sql);
+                var settings = zip.GetEntry(SettingsEntry);
+                if (settings != null) lock (settingsLock) settings.ExtractToFile(SettingsFile, true);
+                var key = zip.GetEntry(KeyEntry);
+                if (key != null) key.ExtractToFile(KeyFile, true);
+            }
+        }
+
+        /// <summary>When backup_copy_dir is set: the file copied there, and only the newest 7 backup zips kept there.</summary>
+        public static void CopyToCloud(string file)
+        {
+            string dir = GetSetting("backup_copy_dir", "");
+            if (dir == "") return;
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)), true);
+            var zips = new DirectoryInfo(dir).GetFiles("*.zip");
+            Array.Sort(zips, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
+            for (int i = 7; i < zips.Length; i++) zips[i].Delete();
+        }
+
+        /// <summary>Today's backup into BackupDir, then CopyToCloud; nothing when today's backup is there already.</summary>
+        public static void DailyBackup()
+        {
+            string file = Path.Combine(BackupDir, "NewsPlayout-Backup-" + DateTime.Now.ToString("yyyy-MM-dd") + ".zip");
+            if (File.Exists(file)) return;
+            Backup(file);
+            CopyToCloud(file);
+        }
     }
 }

@@ -59,6 +59,12 @@ namespace NewsPlayout
                     Hide();
                     OpenControlRoom();
                 }));
+                // The daily backup: checked now and every hour while the program runs.
+                while (error == null)
+                {
+                    try { Launcher.DailyBackup(); } catch (Exception ex) { Launcher.Log(ex); }
+                    System.Threading.Thread.Sleep(TimeSpan.FromHours(1));
+                }
             }) { IsBackground = true }.Start();
         }
 
