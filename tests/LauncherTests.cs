@@ -42,5 +42,16 @@ namespace NewsPlayout.Tests
             Assert.Equal(new[] { "day1.zip", "day2.zip", "day3.zip", "day4.zip", "day5.zip", "day6.zip", "new.zip", "notes.txt" },
                 Directory.GetFiles(cloud).Select(Path.GetFileName).OrderBy(n => n).ToArray());
         }
+
+        [Fact]
+        public void AutoStartWritesAndClearsTheRunValue()
+        {
+            Launcher.AutoStart = true;
+            Assert.True(Launcher.AutoStart);
+            using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.Equal("\"" + Path.Combine(root, "NewsPlayout.exe") + "\"", k.GetValue("NewsPlayout"));
+            Launcher.AutoStart = false;
+            Assert.False(Launcher.AutoStart);
+        }
     }
 }

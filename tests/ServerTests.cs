@@ -30,9 +30,9 @@ namespace NewsPlayout.Tests
             base.Dispose();
         }
 
-        static bool Answers(int port)
+        static bool Answers(int port, string address = "127.0.0.1")
         {
-            try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; }
+            try { using (new TcpClient(address, port)) return true; } catch (SocketException) { return false; }
         }
 
         [Fact]
@@ -89,6 +89,34 @@ namespace NewsPlayout.Tests
             using (var safety = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(Launcher.BackupDir))))
             using (var r = new StreamReader(safety.GetEntry("database.sql").Open()))
                 Assert.Contains("new news", r.ReadToEnd());
+        }
+
+        [Fact]
+        public void PhoneControlOpensTheWebServerToTheNetworkOnly()
+        {
+            string[] lan = Launcher.LanAddresses();
+            Assert.NotEmpty(lan);
+            Assert.All(lan, a => Assert.False(System.Net.IPAddress.IsLoopback(System.Net.IPAddress.Parse(a))));
+            Launcher.SetSetting("lan", "1");
+            Launcher.RestartWeb();
+            Assert.True(Answers(8899, lan[0]));
+            Launcher.SetSetting("lan", "0");
+            Launcher.RestartWeb();
+            Assert.False(Answers(8899, lan[0]));
+            Assert.True(Answers(8899));
+        }
+
+        [Fact]
+        public void CheckForUpdatesComparesWithTheNewestVersion()
+        {
+            string latest = Path.Combine(root, "apache", "bin", "latest-version.txt");
+            File.WriteAllText(latest, "1.9.0");
+            Launcher.RestartWeb();
+            Assert.Contains("You have the newest version", MainForm.UpdateText());
+            File.WriteAllText(latest, "1.10.0");
+            Assert.Contains("A newer version is available: 1.10.0", MainForm.UpdateText());
+            Launcher.StopServers();
+            Assert.Contains("The check for updates failed", MainForm.UpdateText());
         }
     }
 }

@@ -9,6 +9,9 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -23,6 +26,7 @@ namespace NewsPlayout
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            KeepAwake(GetSetting("keep_awake", "1") == "1");
             Application.Run(new MainForm());
         }
 
@@ -143,7 +147,16 @@ namespace NewsPlayout
             }
         }
 
-        public static void KeepAwake(bool on) { throw new NotImplementedException(); }
+        [DllImport("kernel32.dll")]
+        static extern uint SetThreadExecutionState(uint flags);
+
+        const uint EsContinuous = 0x80000000, EsSystemRequired = 0x1, EsDisplayRequired = 0x2;
+
+        /// <summary>Keeps the PC and the display from sleeping, or lets them sleep again; holds for the calling (UI) thread.</summary>
+        public static void KeepAwake(bool on)
+        {
+            SetThreadExecutionState(on ? EsContinuous | EsSystemRequired | EsDisplayRequired : EsContinuous);
+        }
 
         // ---------- servers ----------
 
@@ -176,8 +189,8 @@ namespace NewsPlayout
             var until = DateTime.Now.AddMilliseconds(timeoutMs);
             while (true)
             {
-                try { using (var c = new System.Net.Sockets.TcpClient("127.0.0.1", port)) return; }
-                catch (System.Net.Sockets.SocketException) { }
+                try { using (var c = new TcpClient("127.0.0.1", port)) return; }
+                catch (SocketException) { }
                 if (p.HasExited || DateTime.Now > until) throw new Exception("The server on port " + port + " did not start.");
                 System.Threading.Thread.Sleep(250);
             }
@@ -245,7 +258,16 @@ namespace NewsPlayout
             if (web != null) { try { web.Kill(); web.WaitForExit(10000); } catch { } web = null; }
         }
 
-        public static string[] LanAddresses() { throw new NotImplementedException(); }
+        /// <summary>This PC's IPv4 addresses on networks that are up, loopback left out.</summary>
+        public static string[] LanAddresses()
+        {
+            var found = new List<string>();
+            foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
+                if (ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                    foreach (var a in ni.GetIPProperties().UnicastAddresses)
+                        if (a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address)) found.Add(a.Address.ToString());
+            return found.ToArray();
+        }
 
         // ---------- backups ----------
 

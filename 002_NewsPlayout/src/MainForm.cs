@@ -94,7 +94,27 @@ namespace NewsPlayout
         /// <summary>Asks the web app for the newest version and tells whether this one (1.9.0) is current.</summary>
         public void CheckForUpdates(IWin32Window owner)
         {
-            throw new NotImplementedException();
+            MessageBox.Show(owner, UpdateText(), "Check for Updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        const string ThisVersion = "1.9.0";
+
+        /// <summary>What the web app's api/version tells: this version is the newest, a newer one exists, or the check failed.</summary>
+        internal static string UpdateText()
+        {
+            try
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(Launcher.HttpGet(Launcher.AppBase + "api/version", 10000), "\"version\"\\s*:\\s*\"([0-9.]+)\"");
+                if (!m.Success) throw new FormatException("The server did not name a version.");
+                return new Version(m.Groups[1].Value) > new Version(ThisVersion)
+                    ? "A newer version is available: " + m.Groups[1].Value + " (you have " + ThisVersion + ")."
+                    : "You have the newest version (" + ThisVersion + ").";
+            }
+            catch (Exception ex)
+            {
+                Launcher.Log(ex);
+                return "The check for updates failed:\n" + ex.Message;
+            }
         }
 
         /// <summary>Stops a running recording and the servers, and ends the process.</summary>
