@@ -221,7 +221,7 @@ namespace NewsPlayout
                 Item("User Guide (PDF)", "F1", Keys.F1, (s, e) =>
                 {
                     string pdf = Path.Combine(Launcher.Root, "app", "assets", "docs", "BrariVio-Playout-User-Guide.pdf");
-                    try { System.Diagnostics.Process.Start(pdf); }
+                    try { Launcher.ShellOpen(pdf); }
                     catch { MessageBox.Show(this, "User guide not found:\n" + pdf, "Help"); }
                 }),
                 null,

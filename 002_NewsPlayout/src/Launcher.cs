@@ -116,13 +116,25 @@ namespace NewsPlayout
 
         public static void OpenBrowser(string route)
         {
-            try { Process.Start(AppBase + route); } catch (Exception ex) { Log(ex); }
+            try { ShellOpen(AppBase + route); } catch (Exception ex) { Log(ex); }
         }
 
         /// <summary>The control room in the default browser, for a PC without the WebView2 runtime.</summary>
         public static void OpenAppWindow(int port)
         {
-            try { Process.Start("http://127.0.0.1:" + port + "/"); } catch (Exception ex) { Log(ex); }
+            try { ShellOpen("http://127.0.0.1:" + port + "/"); } catch (Exception ex) { Log(ex); }
+        }
+
+        /// <summary>Opens a web address or document as Windows' shell does. Mono's shell start never reaches
+        /// xdg-open by itself, so there xdg-open is asked by name.</summary>
+        public static void ShellOpen(string target)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix) { Process.Start(target); return; }
+            using (var p = Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new FileNotFoundException(target);
+            }
         }
 
         // ---------- Windows integration ----------
