@@ -452,7 +452,9 @@ namespace NewsPlayoutSetup
         {
             // Uses the WScript.Shell COM object through late binding, so no interop assembly is
             // needed. Save writes the .lnk file, replacing any file already at that path.
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
+            Type t;
+            try { t = Type.GetTypeFromProgID("WScript.Shell"); }
+            catch (NotImplementedException) { t = Type.GetType("NewsPlayoutSetup.WScriptShell"); } // no COM: the stand-in
             object sh = Activator.CreateInstance(t);
             object s = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, sh, new object[] { lnk });
             Type st = s.GetType();
