@@ -943,7 +943,7 @@ namespace NewsPlayout
             if (!Uri.TryCreate(uri, UriKind.Absolute, out u) ||
                 (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps))
                 return;
-            try { System.Diagnostics.Process.Start(u.AbsoluteUri); } catch { }
+            try { Launcher.ShellOpen(u.AbsoluteUri); } catch { }
         }
 
         /// <summary>

@@ -52,8 +52,11 @@ int GetWindowRect(Window window, RECT *rect)
     if (!display) return 0;
     ok = XGetWindowAttributes(display, window, &attributes)
         && XTranslateCoordinates(display, window, attributes.root, 0, 0, &rect->left, &rect->top, &child);
-    rect->right = rect->left + attributes.width;
-    rect->bottom = rect->top + attributes.height;
+    if (ok)
+    {
+        rect->right = rect->left + attributes.width;
+        rect->bottom = rect->top + attributes.height;
+    }
     XCloseDisplay(display);
     return ok;
 }
