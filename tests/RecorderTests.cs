@@ -14,9 +14,8 @@ namespace NewsPlayout.Tests
         [Fact]
         public void RecordsTheOutputWindowAndRefusesATooSmallOne()
         {
-            string build = Path.GetFullPath(Path.Combine(oldRoot, "..", "..", "..", "002_NewsPlayout", "bin", "Debug"));
             Directory.CreateDirectory(Path.Combine(root, "ffmpeg"));
-            File.Copy(Path.Combine(build, "ffmpeg", "ffmpeg.exe"), Path.Combine(root, "ffmpeg", "ffmpeg.exe"));
+            File.Copy(Path.Combine(Build, "ffmpeg", "ffmpeg.exe"), Path.Combine(root, "ffmpeg", "ffmpeg.exe"));
 
             using (var small = new Form { ClientSize = new Size(300, 170) })
             {

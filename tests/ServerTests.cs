@@ -14,11 +14,10 @@ namespace NewsPlayout.Tests
         /// <summary>A temporary install folder holding the bundled servers of NewsPlayout's build output.</summary>
         public ServerTests()
         {
-            string build = Path.GetFullPath(Path.Combine(oldRoot, "..", "..", "..", "002_NewsPlayout", "bin", "Debug"));
-            foreach (string f in Directory.GetFiles(Path.Combine(build, "mariadb"), "*", SearchOption.AllDirectories)
-                .Concat(Directory.GetFiles(Path.Combine(build, "apache"), "*", SearchOption.AllDirectories)))
+            foreach (string f in Directory.GetFiles(Path.Combine(Build, "mariadb"), "*", SearchOption.AllDirectories)
+                .Concat(Directory.GetFiles(Path.Combine(Build, "apache"), "*", SearchOption.AllDirectories)))
             {
-                string to = root + f.Substring(build.Length);
+                string to = root + f.Substring(Build.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to);
             }

@@ -12,7 +12,15 @@ namespace NewsPlayout.Tests
         protected readonly string oldRoot = Launcher.Root;
         protected readonly string root = Path.Combine(Path.GetTempPath(), "np-test-" + Guid.NewGuid().ToString("N"));
 
-        protected TempInstall() { Directory.CreateDirectory(root); Launcher.Root = root; }
+        /// <summary>NewsPlayout's build output: the install folder that the build makes.</summary>
+        protected readonly string Build;
+
+        protected TempInstall()
+        {
+            Build = Path.GetFullPath(Path.Combine(oldRoot, "..", "..", "..", "002_NewsPlayout", "bin", "Debug"));
+            Directory.CreateDirectory(root);
+            Launcher.Root = root;
+        }
 
         public virtual void Dispose()
         {
