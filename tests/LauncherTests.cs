@@ -26,21 +26,31 @@ namespace NewsPlayout.Tests
         [Fact]
         public void CopyToCloudKeepsTheNewestSevenZips()
         {
-            string backup = Path.Combine(root, "new.zip"), cloud = Path.Combine(root, "cloud");
+            string backup = Path.Combine(root, "NewsPlayout-Backup-2026-12-20.zip"), cloud = Path.Combine(root, "cloud");
             File.WriteAllText(backup, "zip");
             Launcher.CopyToCloud(backup);
             Directory.CreateDirectory(cloud);
-            for (int i = 1; i <= 7; i++)
+            for (int i = 1; i <= 8; i++)
             {
-                string f = Path.Combine(cloud, "day" + i + ".zip");
+                string f = Path.Combine(cloud, "NewsPlayout-Backup-2026-12-1" + (10 - i) + ".zip");
                 File.WriteAllText(f, "zip");
                 File.SetLastWriteTime(f, DateTime.Now.AddDays(-i));
             }
+            File.WriteAllText(Path.Combine(cloud, "holiday-photos.zip"), "the user's");
+            File.SetLastWriteTime(Path.Combine(cloud, "holiday-photos.zip"), DateTime.Now.AddDays(-30));
             File.WriteAllText(Path.Combine(cloud, "notes.txt"), "kept");
             Launcher.SetSetting("backup_copy_dir", cloud);
+            // A backup saved into the cloud folder itself is not copied onto itself; the oldest daily backup is pruned.
+            string inCloud = Path.Combine(cloud, "into-cloud-itself.zip");
+            File.WriteAllText(inCloud, "zip");
+            Launcher.CopyToCloud(inCloud);
+            Assert.Equal("zip", File.ReadAllText(inCloud));
+            Assert.False(File.Exists(Path.Combine(cloud, "NewsPlayout-Backup-2026-12-12.zip")));
             Launcher.CopyToCloud(backup);
-            Assert.Equal(new[] { "day1.zip", "day2.zip", "day3.zip", "day4.zip", "day5.zip", "day6.zip", "new.zip", "notes.txt" },
-                Directory.GetFiles(cloud).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+            Assert.Equal(new[] { "NewsPlayout-Backup-2026-12-14.zip", "NewsPlayout-Backup-2026-12-15.zip", "NewsPlayout-Backup-2026-12-16.zip",
+                "NewsPlayout-Backup-2026-12-17.zip", "NewsPlayout-Backup-2026-12-18.zip", "NewsPlayout-Backup-2026-12-19.zip",
+                "NewsPlayout-Backup-2026-12-20.zip", "holiday-photos.zip", "into-cloud-itself.zip", "notes.txt" },
+                Directory.GetFiles(cloud).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray());
         }
 
         [Fact]

@@ -324,13 +324,14 @@ namespace NewsPlayout
             }
         }
 
-        /// <summary>When backup_copy_dir is set: the file copied there, and only the newest 7 backup zips kept there.</summary>
+        /// <summary>When backup_copy_dir is set: the file copied there (unless it is there already), and only the newest 7 daily backup zips kept there.</summary>
         public static void CopyToCloud(string file)
         {
             string dir = GetSetting("backup_copy_dir", "");
             if (dir == "") return;
-            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)), true);
-            var zips = new DirectoryInfo(dir).GetFiles("*.zip");
+            string copy = Path.Combine(dir, Path.GetFileName(file));
+            if (!string.Equals(Path.GetFullPath(copy), Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase)) File.Copy(file, copy, true);
+            var zips = new DirectoryInfo(dir).GetFiles("NewsPlayout-Backup-*.zip");
             Array.Sort(zips, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
             for (int i = 7; i < zips.Length; i++) zips[i].Delete();
         }

@@ -154,11 +154,12 @@ namespace Microsoft.Web.WebView2.Core
             view.Invalidate();
             if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok, WebErrorStatus = status });
             var m = Regex.Match(content, "http-equiv=['\"]refresh['\"]\\s+content=['\"](\\d+);\\s*url=([^'\"]+)", RegexOptions.IgnoreCase);
+            if (refresh != null) { refresh.Dispose(); refresh = null; }
             if (m.Success && !view.IsDisposed)
             {
                 string next = WebUtility.HtmlDecode(m.Groups[2].Value);
                 refresh = new Timer { Interval = Math.Max(1, int.Parse(m.Groups[1].Value) * 1000) };
-                refresh.Tick += (s, e) => { refresh.Dispose(); refresh = null; if (!view.IsDisposed) Navigate(next); };
+                refresh.Tick += (s, e) => { ((Timer)s).Dispose(); if (refresh == s) refresh = null; if (!view.IsDisposed) Navigate(next); };
                 refresh.Start();
             }
         }
