@@ -324,6 +324,9 @@ namespace NewsPlayout
             }
         }
 
+        /// <summary>The name of the daily backups, the only zips that CopyToCloud prunes.</summary>
+        const string DailyBackupPrefix = "NewsPlayout-Backup-";
+
         /// <summary>When backup_copy_dir is set: the file copied there (unless it is there already), and only the newest 7 daily backup zips kept there.</summary>
         public static void CopyToCloud(string file)
         {
@@ -331,7 +334,7 @@ namespace NewsPlayout
             if (dir == "") return;
             string copy = Path.Combine(dir, Path.GetFileName(file));
             if (!string.Equals(Path.GetFullPath(copy), Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase)) File.Copy(file, copy, true);
-            var zips = new DirectoryInfo(dir).GetFiles("NewsPlayout-Backup-*.zip");
+            var zips = new DirectoryInfo(dir).GetFiles(DailyBackupPrefix + "*.zip");
             Array.Sort(zips, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
             for (int i = 7; i < zips.Length; i++) zips[i].Delete();
         }
@@ -339,7 +342,7 @@ namespace NewsPlayout
         /// <summary>Today's backup into BackupDir, then CopyToCloud; nothing when today's backup is there already.</summary>
         public static void DailyBackup()
         {
-            string file = Path.Combine(BackupDir, "NewsPlayout-Backup-" + DateTime.Now.ToString("yyyy-MM-dd") + ".zip");
+            string file = Path.Combine(BackupDir, DailyBackupPrefix + DateTime.Now.ToString("yyyy-MM-dd") + ".zip");
             if (File.Exists(file)) return;
             Backup(file);
             CopyToCloud(file);
