@@ -34,7 +34,7 @@ namespace NewsPlayout.Tests
         public void SilentInstallRegistersUnlessNoregAndKeepsTheSecret()
         {
             string dir = Path.Combine(temp, "NewsPlayout"), secret = Path.Combine(dir, "app", "app_secret.php");
-            Assert.Equal(0, Setup("/S", "/D=" + dir, "/NOREG"));
+            Assert.Equal(0, Setup("/S", "/D=" + dir + Path.DirectorySeparatorChar, "/NOREG"));
             Assert.True(File.Exists(Path.Combine(dir, "NewsPlayout.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "mariadb", "bin", "mysqld.exe")));
             Assert.False(File.Exists(Path.Combine(dir, "uninstall.exe")));

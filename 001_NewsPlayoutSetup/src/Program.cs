@@ -286,8 +286,9 @@ namespace NewsPlayoutSetup
                 {
                     int total = z.Entries.Count, done = 0;
                     // The trailing separator stops the prefix test from also matching a sibling
-                    // folder such as NewsPlayout2.
-                    string baseDir = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;
+                    // folder such as NewsPlayout2; one typed at the end of the folder is dropped
+                    // first, so the prefix never ends in two.
+                    string baseDir = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     foreach (ZipArchiveEntry entry in z.Entries)
                     {
                         done++;
@@ -362,6 +363,8 @@ namespace NewsPlayoutSetup
                     try { System.IO.File.WriteAllText(Path.Combine(Path.GetTempPath(), "NewsPlayoutSetup.log"), ex.ToString()); } catch { }
                     return;
                 }
+                // The wizard was closed while installing: no window is left to tell or to invoke on.
+                if (!IsHandleCreated) return;
                 BeginInvoke(new Action(delegate
                 {
                     MessageBox.Show(this, "Installation failed:\n" + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
