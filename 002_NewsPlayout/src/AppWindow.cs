@@ -790,8 +790,9 @@ namespace NewsPlayout
             {
                 outputs.Remove(w);
                 // Compares the recorder's source with this window's browser, so closing a window
-                // that is not being recorded leaves the recording running.
-                if (Recorder.Running && Recorder.Source == w.web) Recorder.Stop();
+                // that is not being recorded leaves the recording running. A stopped recording
+                // gives the menu entry back its start wording.
+                if (Recorder.Running && Recorder.Source == w.web) { Recorder.Stop(); recItem.Text = "Start Recording Program Output"; }
             };
             w.Show();
         }

@@ -137,7 +137,8 @@ namespace NewsPlayout
             // Blocks the caller for 800 ms so an immediate capture failure is reported here
             // instead of later.
             System.Threading.Thread.Sleep(800);
-            if (ff.HasExited) throw new Exception("ffmpeg stopped immediately (screen capture not available).");
+            // Stop releases the exited process before the failure is reported.
+            if (ff.HasExited) { Stop(); throw new Exception("ffmpeg stopped immediately (screen capture not available)."); }
         }
 
         public static string Stop()
@@ -146,15 +147,16 @@ namespace NewsPlayout
             {
                 try
                 {
-                    // "q" makes ffmpeg stop capturing and finish writing the file.
-                    if (!ff.HasExited) { ff.StandardInput.Write("q"); ff.StandardInput.Flush(); }
+                    // "q" makes ffmpeg stop capturing and finish writing the file; Close sends it
+                    // and releases the input pipe, which Dispose leaves open once it was used.
+                    if (!ff.HasExited) { ff.StandardInput.Write("q"); ff.StandardInput.Close(); }
                     // Waits up to 15 seconds before forcing the process to end.
                     if (!ff.WaitForExit(15000)) ff.Kill();
                 }
                 catch { }
                 // Runs even if the quit attempt threw, since the empty catch above swallows any
-                // error.
-                ff = null; Source = null;
+                // error; Dispose closes the process handle and its redirected pipes.
+                ff.Dispose(); ff = null; Source = null;
             }
             return File;
         }
