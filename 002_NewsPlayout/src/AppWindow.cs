@@ -501,7 +501,7 @@ namespace NewsPlayout
             }
             var ips = Launcher.LanAddresses();
             string where = ips.Length == 0 ? "(no network connection found)"
-                : string.Join("\n", Array.ConvertAll(ips, ip => "http://" + ip + ":" + 8899 + "/onair/mini"));
+                : string.Join("\n", Array.ConvertAll(ips, ip => "http://" + ip + ":" + Launcher.WebPort + "/onair/mini"));
             MessageBox.Show(this,
                 "Phone / tablet control is ON.\n\nOn a phone or tablet connected to the SAME Wi-Fi / network, open:\n\n" + where +
                 "\n\nSign in with your username and password. If Windows asks about the firewall, click \"Allow access\" (private networks).\n\nTurn this off when you do not need it.",
@@ -799,7 +799,7 @@ namespace NewsPlayout
 
         /// <summary>
         /// Every exception is caught here because an async void method has no caller. On failure it
-        /// reports the error, calls Launcher.OpenAppWindow with port 8899 and closes this window.
+        /// reports the error, calls Launcher.OpenAppWindow with the web server's port and closes this window.
         /// </summary>
         async void Init(string url)
         {
@@ -811,7 +811,7 @@ namespace NewsPlayout
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Could not open the Control Room window:\n" + ex.Message, "BrariVio", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Launcher.OpenAppWindow(8899);
+                Launcher.OpenAppWindow(Launcher.WebPort);
                 Close();
             }
         }
@@ -1029,7 +1029,7 @@ namespace NewsPlayout
             if (!isMain && e.CloseReason == CloseReason.UserClosing)
             {
                 bool program = false;
-                try { program = Launcher.HttpGet("http://127.0.0.1:" + 8899 + "/api/streaming", 3000).Contains("\"program\":true"); } catch { }
+                try { program = Launcher.HttpGet("http://127.0.0.1:" + Launcher.WebPort + "/api/streaming", 3000).Contains("\"program\":true"); } catch { }
                 if (program && MessageBox.Show(this, "This window is being streamed live (Go Live with graphics).\n\nClosing it stops the picture on your live stream. Close anyway?",
                     "Program Output", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 { e.Cancel = true; return; }

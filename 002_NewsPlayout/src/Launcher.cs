@@ -74,7 +74,7 @@ namespace NewsPlayout
 
         /// <summary>The provider's central server, or "" to run the web app on this PC.</summary>
         public static string CentralUrl { get { return GetSetting("central_url", ""); } }
-        public static string AppBase { get { return CentralUrl != "" ? CentralUrl.TrimEnd('/') + "/" : "http://127.0.0.1:8899/"; } }
+        public static string AppBase { get { return CentralUrl != "" ? CentralUrl.TrimEnd('/') + "/" : "http://127.0.0.1:" + WebPort + "/"; } }
         public static bool LanEnabled { get { return GetSetting("lan", "0") == "1"; } }
 
         // ---------- helpers for the windows ----------
@@ -172,7 +172,7 @@ namespace NewsPlayout
 
         // ---------- servers ----------
 
-        const int DbPort = 3399, WebPort = 8899;
+        public const int DbPort = 3399, WebPort = 8899;
         static Process db, web;
 
         static string Tool(string dir, string exe) { return Path.Combine(Root, dir, "bin", exe); }

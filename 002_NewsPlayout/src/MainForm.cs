@@ -78,7 +78,7 @@ namespace NewsPlayout
         /// <summary>Brings the control room to the front, or opens it again after it was closed.</summary>
         void OpenControlRoom()
         {
-            if (!AppWindow.Available) { Launcher.OpenAppWindow(8899); return; }
+            if (!AppWindow.Available) { Launcher.OpenAppWindow(Launcher.WebPort); return; }
             if (main == null || main.IsDisposed)
             {
                 main = new AppWindow(Launcher.AppBase + "dashboard", true);
