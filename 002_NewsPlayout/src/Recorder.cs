@@ -75,25 +75,25 @@ namespace NewsPlayout
         private static Rectangle PhysicalBounds(Control c)
         {
             var f = c.FindForm();
-            RECT linear, extended;
-            GetWindowRect(f.Handle, out linear);
+            RECT logical, extended;
+            GetWindowRect(f.Handle, out logical);
             // On failure both rectangles are equal, so the scale factors below become 1 and no
             // scaling happens.
             if (DwmGetWindowAttribute(f.Handle, 9 /*EXTENDED_FRAME_BOUNDS*/, out extended, Marshal.SizeOf(typeof(RECT))) != 0)
-                extended = linear;
+                extended = logical;
 
             // Scale factor from logical to physical pixels; Math.Max avoids dividing by zero for a
             // zero-width window.
-            double width = (double)(extended.Right - extended.Left) / Math.Max(1, linear.Right - linear.Left);
-            double height = (double)(extended.Bottom - extended.Top) / Math.Max(1, linear.Bottom - linear.Top);
+            double scaleX = (double)(extended.Right - extended.Left) / Math.Max(1, logical.Right - logical.Left);
+            double scaleY = (double)(extended.Bottom - extended.Top) / Math.Max(1, logical.Bottom - logical.Top);
 
             Rectangle screen = c.RectangleToScreen(c.ClientRectangle);
             // Example: ratio 1.25, client left 8 px from the window's left, gives extended.Left +
             // 10; a client width of 801 gives 1001.25, rounded to 1001, then masked to 1000.
-            int x = extended.Left + (int)Math.Round((screen.Left - linear.Left) * width);
-            int y = extended.Top + (int)Math.Round((screen.Top - linear.Top) * height);
-            int w = (int)Math.Round(screen.Width * width) & ~1;     // H.264 needs even dimensions
-            int h = (int)Math.Round(screen.Height * height) & ~1;
+            int x = extended.Left + (int)Math.Round((screen.Left - logical.Left) * scaleX);
+            int y = extended.Top + (int)Math.Round((screen.Top - logical.Top) * scaleY);
+            int w = (int)Math.Round(screen.Width * scaleX) & ~1;     // H.264 needs even dimensions
+            int h = (int)Math.Round(screen.Height * scaleY) & ~1;
 
             return new Rectangle(x, y, w, h);
         }
