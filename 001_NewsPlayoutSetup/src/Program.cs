@@ -360,7 +360,7 @@ namespace NewsPlayoutSetup
                 {
                     // A silent failure is written to a log in the temp folder, and silentOk stays
                     // false, so Main exits with 1.
-                    try { System.IO.File.WriteAllText(Path.Combine(Path.GetTempPath(), "NewsPlayoutSetup.log"), ex.ToString()); } catch { }
+                    try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "NewsPlayoutSetup.log"), ex.ToString()); } catch { }
                     return;
                 }
                 // The wizard was closed while installing: no window is left to tell or to invoke on.

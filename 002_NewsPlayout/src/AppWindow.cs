@@ -9,6 +9,7 @@
  * checks, status labels and the dock, but only in the main window.
  */
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
@@ -40,7 +41,7 @@ namespace NewsPlayout
         /// handlers see the same one. ToggleRecording records the last entry, and each window
         /// removes itself when it closes.
         /// </summary>
-        static readonly System.Collections.Generic.List<AppWindow> outputs = new System.Collections.Generic.List<AppWindow>();
+        static readonly List<AppWindow> outputs = new List<AppWindow>();
         /// <summary>
         /// Selects the full control-room window or a bare window. The chrome, dock, zoom
         /// persistence, the on-air refresh timer and the F2/F3 keys apply only when this is true.
@@ -697,8 +698,8 @@ namespace NewsPlayout
                 tools.Visible = !login && !fullScreen;
                 UpdateDock(!login);
                 foreach (ToolStripItem it in tools.Items)
-                    if (it is ToolStripButton b && b.Tag is string)
-                        b.Checked = url.StartsWith(Base + (string)b.Tag);
+                    if (it is ToolStripButton b && b.Tag is string route)
+                        b.Checked = url.StartsWith(Base + route);
                 string title = web.CoreWebView2.DocumentTitle ?? "";
                 // Keeps the part of the title before the first middle dot, so "On-Air · X" shows
                 // as "On-Air".
@@ -835,9 +836,7 @@ namespace NewsPlayout
         /// </summary>
         async Task Ready()
         {
-            WebView2 target = web;
-            var en = await Env();
-            await target.EnsureCoreWebView2Async(en);
+            await web.EnsureCoreWebView2Async(await Env());
 
             var core = web.CoreWebView2;
             core.Settings.IsStatusBarEnabled = false;
