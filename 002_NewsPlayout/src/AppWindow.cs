@@ -79,6 +79,8 @@ namespace NewsPlayout
         /// Kept so ToggleRecording can switch its caption between the start and stop wording.
         /// </summary>
         ToolStripMenuItem recItem;
+        /// <summary>recItem's caption while nothing is being recorded.</summary>
+        const string StartRecordingText = "Start Recording Program Output";
 
         /// <summary>
         /// Prefix of every in-app route. Go appends routes such as "onair" to it, and the
@@ -181,7 +183,7 @@ namespace NewsPlayout
                 Item("Automation (timed graphics)", null, Keys.None, (s, e) => Go("automation")),
                 Item("As-Run Report", null, Keys.None, (s, e) => Go("reports")),
                 null,
-                recItem = (ToolStripMenuItem)Item("Start Recording Program Output", "Ctrl+R", Keys.Control | Keys.R, (s, e) => ToggleRecording()),
+                recItem = (ToolStripMenuItem)Item(StartRecordingText, "Ctrl+R", Keys.Control | Keys.R, (s, e) => ToggleRecording()),
                 Item("Open Recordings Folder", null, Keys.None, (s, e) => OpenFolder(Recorder.Folder))));
             menu.Items.Add(Menu("&View",
                 Item("Full Screen", "F11", Keys.None, (s, e) => SetFullScreen(!fullScreen)),
@@ -429,7 +431,7 @@ namespace NewsPlayout
             if (Recorder.Running)
             {
                 string saved = Recorder.Stop();
-                recItem.Text = "Start Recording Program Output";
+                recItem.Text = StartRecordingText;
                 MessageBox.Show(this, "Recording saved:\n" + saved, "Recording", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
@@ -793,7 +795,7 @@ namespace NewsPlayout
                 // Compares the recorder's source with this window's browser, so closing a window
                 // that is not being recorded leaves the recording running. A stopped recording
                 // gives the menu entry back its start wording.
-                if (Recorder.Running && Recorder.Source == w.web) { Recorder.Stop(); recItem.Text = "Start Recording Program Output"; }
+                if (Recorder.Running && Recorder.Source == w.web) { Recorder.Stop(); recItem.Text = StartRecordingText; }
             };
             w.Show();
         }
